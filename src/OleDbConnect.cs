@@ -93,9 +93,7 @@ namespace CL_DbConnect
 			}
 			catch(InvalidOperationException e)
 			{
-				// Picks the message by the text of the provider error, so a message that starts
-				// with the text at index 0 falls to the other branch.
-				if(e.Message.IndexOf("MDAC")>0)
+				if(e.Message.IndexOf("MDAC")>=0)
 					throw new Exception(ClassName +"\n请安装新版本的MDAC！请参考以下网站:http://www.microsoft.com/downloads/search.aspx?displaylang=zh-cn\n"+ e.Message);
 				else
 					throw new Exception(ClassName +"\n空的或不正确的连接串输入！\n"+ e.Message);

@@ -146,7 +146,7 @@ namespace CL_DbConnect
 				for(int i=1;i<=d.Length;i++){
 					// SqlClient binds by name, so SQLstr must use @1, @2 … matching the array
 					// order.
-					SqlQuery.Parameters.Add("@"+i,d[i-1]);
+					SqlQuery.Parameters.AddWithValue("@"+i,d[i-1]);
 				}
 			}
 			catch(NullReferenceException e)
