@@ -186,12 +186,10 @@ namespace CL_DbConnect
 		/// generic error.
 		/// </summary>
 		public int ExecComNonQuery(string SQLstr,object[] d,OleDbType[] dl,int[] dc){
-			string temp;
 			OleDbCommand OleQuery = new OleDbCommand(SQLstr, OleDbConn);
 			try{
 				for(int i=1;i<=d.Length;i++){
-					temp="@"+i;
-					OleQuery.Parameters.Add(temp,dl[i-1],dc[i-1]).Value=d[i-1];
+					OleQuery.Parameters.Add("@"+i,dl[i-1],dc[i-1]).Value=d[i-1];
 				}
 			}
 			catch(NullReferenceException e)

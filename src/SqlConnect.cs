@@ -164,12 +164,10 @@ namespace CL_DbConnect
 		/// dl gives each parameter's type and dc its size; both are indexed alongside d.
 		/// </summary>
 		public int ExecComNonQuery(string SQLstr,object[] d,SqlDbType[] dl,int[] dc){
-			string temp;
 			SqlCommand SqlQuery = new SqlCommand(SQLstr, SqlConn);
 			try{
 				for(int i=1;i<=d.Length;i++){
-					temp="@"+i;
-					SqlQuery.Parameters.Add(temp,dl[i-1],dc[i-1]).Value=d[i-1];
+					SqlQuery.Parameters.Add("@"+i,dl[i-1],dc[i-1]).Value=d[i-1];
 				}
 			}
 			catch(NullReferenceException e)
