@@ -130,19 +130,16 @@ namespace CL_DbConnect
 		/// the next command.
 		/// </summary>
 		public OleDbDataReader GetRecSet(string SQLstr){
-			OleDbDataReader OleDR;
 			OleDbCommand OleQuery = new OleDbCommand(SQLstr, OleDbConn);
-			OleDR = OleQuery.ExecuteReader();
-			return OleDR;
+			return OleQuery.ExecuteReader();
 		}
 
 		/// <summary>
 		/// Counts by reading every row, so cost grows with the result size.
 		/// </summary>
 		public int GetRedCount(string SQLstr){
-			OleDbDataReader OleDR;
 			OleDbCommand OleQuery = new OleDbCommand(SQLstr, OleDbConn);
-			OleDR = OleQuery.ExecuteReader();
+			OleDbDataReader OleDR = OleQuery.ExecuteReader();
 			int count=0;
 			while(OleDR.Read()){
 				count++;

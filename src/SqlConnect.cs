@@ -112,16 +112,13 @@ namespace CL_DbConnect
 		/// this connection.
 		/// </summary>
 		public SqlDataReader GetRecSet(string SQLstr){
-			SqlDataReader SqlDR;
 			SqlCommand SqlQuery = new SqlCommand(SQLstr, SqlConn);
-			SqlDR = SqlQuery.ExecuteReader();
-			return SqlDR;
+			return SqlQuery.ExecuteReader();
 		}
 
 		public int GetRedCount(string SQLstr){
-			SqlDataReader SqlDR;
 			SqlCommand SqlQuery = new SqlCommand(SQLstr, SqlConn);
-			SqlDR = SqlQuery.ExecuteReader();
+			SqlDataReader SqlDR = SqlQuery.ExecuteReader();
 			int count=0;
 			while(SqlDR.Read()){
 				count++;
